@@ -336,7 +336,7 @@ namespace ESP32P4Upgrader
             }
 
             // 尝试匹配百分比格式（如 "0.0%" 或 "100.0%"）
-            var percentMatch = Regex.Match(line, @"(\d+(?:\.\d+)?)%");
+            var percentMatch = Regex.Match(line, @"(\d+(?:\.\d+)?)\s*%");
             if (percentMatch.Success && int.TryParse(percentMatch.Groups[1].Value.Split('.')[0], out progressValue))
             {
                 OnProgress(new DataTransferEventArgs
