@@ -68,12 +68,9 @@ namespace System.Management
                 {
                     var item = new ManagementObject(instance.EnumerateObject().ToDictionary(
                         p => p.Name, p => p.Value.GetString(), StringComparer.OrdinalIgnoreCase));
-                    var value = property.Length == 0 ? null : item[property] as string;
-
-                    if (property.Length == 0
-                        || (value != null && (likePattern != null
-                            ? likePattern.IsMatch(value)
-                            : value.Equals(text, StringComparison.OrdinalIgnoreCase))))
+                    var value = item[property] as string;
+                    if (property.Length == 0 || (value != null
+                        && (likePattern?.IsMatch(value) ?? value.Equals(text, StringComparison.OrdinalIgnoreCase))))
                     {
                         results.Add(item);
                     }
