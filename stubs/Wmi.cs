@@ -45,9 +45,8 @@ namespace System.Management
 
             var className = match.Groups[1].Value;
             var property = match.Groups[2].Value;
-            var isLike = match.Groups[3].Value.Trim().Equals("LIKE", StringComparison.OrdinalIgnoreCase);
             var text = Regex.Replace(match.Groups[4].Value, @"\\(.)", "$1", RegexOptions.Singleline);
-            var likePattern = isLike ? LikeToRegex(text) : null;
+            var likePattern = match.Groups[3].Value == "=" ? null : LikeToRegex(text);
 
             var results = new List<ManagementObject>();
             var path = Environment.GetEnvironmentVariable("WMI_STUB_DATA");

@@ -90,22 +90,19 @@ namespace ESP32P4Upgrader.Tests
             var script = Path.Combine(_dir, "progress.sh");
             File.WriteAllText(script, "#!/bin/sh\necho 'Compressed 100 bytes to 50... (42)'\necho 'Erasing 12.5%'\n");
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            var executor = new EspToolExecutor(script);
-            executor.DataTransferProgress += (_, e) => { lock (_progress) _progress.Add(e.ProgressPercentage); };
-
-            Assert.True(await executor.EraseFlashAsync());
+            Assert.True(await Executor(_flash, script).EraseFlashAsync());
 
             Assert.Equal(new[] { 42, 12 }, _progress);
         }
 
-        private EspToolExecutor Executor(string port)
+        private EspToolExecutor Executor(string port, string? esptool = null)
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "stubs", "esptool.py")))
             {
                 dir = dir.Parent!;
             }
-            var executor = new EspToolExecutor(Path.Combine(dir.FullName, "stubs", "esptool.py"));
+            var executor = new EspToolExecutor(esptool ?? Path.Combine(dir.FullName, "stubs", "esptool.py"));
             executor.SetPort(port);
             executor.SetBaudrate(921600);
             executor.LogMessage += (_, e) => { lock (_logs) _logs.Add(e); };
