@@ -97,7 +97,7 @@ namespace ESP32P4Upgrader
                     if (retry > 1)
                     {
                         OnLogMessage($"烧录失败，3秒后重试 ({retry}/{maxRetries})...", LogLevel.Warning);
-                        await Task.Delay(3000);
+                        await Task.Delay(3000, cancellationToken);
                     }
 
                     OnLogMessage($"开始烧录 (尝试 {retry}/{maxRetries})...", LogLevel.Info);
@@ -111,16 +111,22 @@ namespace ESP32P4Upgrader
                     }
 
                     OnLogMessage($"烧录失败: {result.Error}", LogLevel.Warning);
+                    cancellationToken.ThrowIfCancellationRequested();
                     
                     // 如果是串口被占用，等待更长时间
                     if (result.Error.Contains("PermissionError") || result.Error.Contains("Could not open"))
                     {
                         OnLogMessage("端口被占用，等待5秒后重试...", LogLevel.Warning);
-                        await Task.Delay(5000);
+                        await Task.Delay(5000, cancellationToken);
                     }
                 }
 
                 OnLogMessage($"固件烧录失败，已重试{maxRetries}次", LogLevel.Error);
+                return false;
+            }
+            catch (OperationCanceledException)
+            {
+                OnLogMessage("烧录已取消", LogLevel.Warning);
                 return false;
             }
             catch (Exception ex)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -59,6 +60,17 @@ namespace ESP32P4Upgrader.Tests
         }
 
         [Fact]
+        public async Task FlashFirmware_CancelledWhileFlashing_StopsWithoutRetrying()
+        {
+            using var cancellation = new CancellationTokenSource(500);
+
+            Assert.False(await Executor(_flash, Script("exec sleep 30")).FlashFirmwareAsync(_flash, 0x1000, cancellation.Token));
+
+            Assert.Single(_logs, l => l.Message.StartsWith("开始烧录"));
+            Assert.Equal("烧录已取消", _logs.Last().Message);
+        }
+
+        [Fact]
         public async Task EraseFlash_SetsEveryByteToFF()
         {
             File.WriteAllBytes(_flash, Filled(FlashSize, 0x00));
@@ -87,9 +99,7 @@ namespace ESP32P4Upgrader.Tests
         [Fact]
         public async Task Progress_ReadsParenthesisAndPercentForms()
         {
-            var script = Path.Combine(_dir, "progress.sh");
-            File.WriteAllText(script, "#!/bin/sh\necho 'Compressed 100 bytes to 50... (42)'\necho 'Erasing 12.5%'\n");
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var script = Script("echo 'Compressed 100 bytes to 50... (42)'\necho 'Erasing 12.5%'");
             Assert.True(await Executor(_flash, script).EraseFlashAsync());
 
             Assert.Equal(new[] { 42, 12 }, _progress);
@@ -108,6 +118,14 @@ namespace ESP32P4Upgrader.Tests
             executor.LogMessage += (_, e) => { lock (_logs) _logs.Add(e); };
             executor.DataTransferProgress += (_, e) => { lock (_progress) _progress.Add(e.ProgressPercentage); };
             return executor;
+        }
+
+        private string Script(string body)
+        {
+            var script = Path.Combine(_dir, $"esptool{Guid.NewGuid():N}.sh");
+            File.WriteAllText(script, $"#!/bin/sh\n{body}\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return script;
         }
 
         private static byte[] Filled(int size, byte value)
