@@ -122,7 +122,7 @@ namespace ESP32P4Upgrader.Tests
 
         private string Script(string body)
         {
-            var script = Path.Combine(_dir, $"esptool{Guid.NewGuid():N}.sh");
+            var script = Path.Combine(_dir, "esptool.sh");
             File.WriteAllText(script, $"#!/bin/sh\n{body}\n");
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             return script;
