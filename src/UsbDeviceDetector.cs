@@ -54,10 +54,10 @@ namespace ESP32P4Upgrader
         }
         
         // ESP32相关的VID列表
-        private const string ESPRESSIF_VID = "10C4";  // Silicon Labs (CP210x芯片)
-        private const string ESPRESSIF_VID2 = "1A86"; // QinHeng (CH340芯片)
-        private const string ESPRESSIF_VID3 = "0403"; // FTDI (FT232芯片)
-        private const string ESPRESSIF_VID4 = "303A"; // Espressif (原生USB)
+        private const string SILICON_LABS_VID = "10C4";  // Silicon Labs (CP210x芯片)
+        private const string QINHENG_VID = "1A86"; // QinHeng (CH340芯片)
+        private const string FTDI_VID = "0403"; // FTDI (FT232芯片)
+        private const string ESPRESSIF_VID = "303A"; // Espressif (原生USB)
         
         // 已知的ESP32 PID列表
         private static readonly string[] KnownEspPids = new[]
@@ -278,7 +278,7 @@ namespace ESP32P4Upgrader
         private static bool IsEspDevice(string vid, string pid, string description, string manufacturer)
         {
             // 检查VID
-            if (!new[] { ESPRESSIF_VID, ESPRESSIF_VID2, ESPRESSIF_VID3, ESPRESSIF_VID4 }.Contains(vid, StringComparer.OrdinalIgnoreCase))
+            if (!new[] { SILICON_LABS_VID, QINHENG_VID, FTDI_VID, ESPRESSIF_VID }.Contains(vid, StringComparer.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -304,7 +304,7 @@ namespace ESP32P4Upgrader
         /// </summary>
         private static string GetDeviceType(string vid, string pid, string description)
         {
-            if (vid == ESPRESSIF_VID4)
+            if (vid == ESPRESSIF_VID)
             {
                 return "MT512 Native USB";
             }
