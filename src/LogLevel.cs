@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace ESP32P4Upgrader
 {
     /// <summary>
